@@ -2,8 +2,9 @@
  * Replaces the value of one "set name=" line in a batch file. Run resets the exit code to 0 and
  * then calls four steps in order. Init stores the arguments, ModifyFileAttributes records the
  * attributes and clears ReadOnly, SearchReplace rewrites the text, and RestoreFileAttributes puts
- * the recorded attributes back. Each step wraps a failure in a new exception that names the file.
- * Run prints that message and sets the exit code to 1, so the steps after it are skipped.
+ * the recorded attributes back, even when SearchReplace fails. Each step wraps a failure in a new
+ * exception that names the file. Run prints that message and sets the exit code to 1, so the
+ * other steps after it are skipped.
  */
 using System;
 using System.IO;
@@ -33,8 +34,14 @@ namespace UpdateVSPath
 				Environment.ExitCode = 0;
 				Init(batchFilePath, variableName, variableValue);
 				ModifyFileAttributes();
-				SearchReplace();
-				RestoreFileAttributes();
+				try
+				{
+					SearchReplace();
+				}
+				finally
+				{
+					RestoreFileAttributes();
+				}
 			}
 			catch (Exception ex)
 			{
@@ -119,8 +126,8 @@ namespace UpdateVSPath
 				int replaceValueStart = startIndex + searchText.Length;
 
 				// Calculate the index of the end of the line
-				int lineEnd = fileData.IndexOf("\r\n", replaceValueStart);
-				// The old value runs up to the next CRLF, or to the end of the file on a last
+				int lineEnd = fileData.IndexOfAny(new char[] { '\r', '\n' }, replaceValueStart);
+				// The old value runs up to the next CR or LF, or to the end of the file on a last
 				// line. With the value "new", "set a=old\r\nrem" becomes "set a=new\r\nrem".
 				if (lineEnd == -1)
 				{

@@ -66,6 +66,9 @@ namespace UpdateVSPath
 		{
 			Assert.Equal(0, Run("\"" + batchFile + "\""));
 			Assert.Equal(Batch.Replace("=old", "=" + InstallDir), File.ReadAllText(batchFile));
+			File.WriteAllText(batchFile, Batch.Replace("\r\n", "\n"));
+			Assert.Equal(0, Run("build.bat"));
+			Assert.Equal(Batch.Replace("=old", "=" + InstallDir).Replace("\r\n", "\n"), File.ReadAllText(batchFile));
 		}
 
 		[Fact]
